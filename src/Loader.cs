@@ -203,7 +203,7 @@ static class Loader {
 		var list = new List<Process>();
 		// Only processes started from this installation's app-* folders count; copies elsewhere
 		// are left running. Processes whose module cannot be read are skipped.
-		string prefix = Path.GetFullPath(Root).TrimEnd('\\') + "\\app-";
+		string prefix = Path.GetFullPath(Root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar + "app-";
 		foreach (Process pr in Process.GetProcessesByName("ElleTor")) {
 			try { if (pr.MainModule.FileName.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) list.Add(pr); } catch {}
 		}
@@ -269,14 +269,14 @@ static class Loader {
 		string staging = target + ".part";
 		if (Directory.Exists(staging)) Directory.Delete(staging, true);
 		Directory.CreateDirectory(staging);
-		string prefix = Path.GetFullPath(staging).TrimEnd('\\') + "\\";
+		string prefix = Path.GetFullPath(staging).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 		using (ZipArchive archive = ZipFile.OpenRead(zip)) {
 			int done = 0;
 			foreach (ZipArchiveEntry entry in archive.Entries) {
 				done++;
 				string dest = Path.GetFullPath(Path.Combine(staging, entry.FullName.Replace('/', '\\')));
 				// Rejects entries whose resolved path escapes the staging folder, such as names
-				// with "..\" or a rooted path. The trailing backslash on prefix stops a sibling
+				// with "..\" or a rooted path. The trailing separator on prefix stops a sibling
 				// like "app-1.2.3.partX" from passing the check.
 				if (!dest.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) throw new IOException("unsafe path in package: " + entry.FullName); // entries outside the folder are refused
 				if (entry.FullName.EndsWith("/")) Directory.CreateDirectory(dest);
@@ -440,7 +440,7 @@ static class Loader {
 		string app = current;
 		try {
 			if (version == null || !Regex.IsMatch(version, @"^\d+\.\d+\.\d+$") || sha == null || zip == null) throw new SetupError("arguments");
-			string ready = Path.GetFullPath(Path.Combine(Root, "packages")).TrimEnd('\\') + "\\";
+			string ready = Path.GetFullPath(Path.Combine(Root, "packages")).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 			// The package must lie under Root\packages; a path elsewhere is refused before
 			// anything is closed or unpacked.
 			if (!Path.GetFullPath(zip).StartsWith(ready, StringComparison.OrdinalIgnoreCase)) throw new SetupError("place");
