@@ -190,7 +190,8 @@ static class Loader {
 		return best;
 	}
 
-	static string Quote(string arg) { return "\"" + arg.Replace("\"", "\\\"") + "\""; }
+	// Backslashes before a quote or at the end are doubled, so they escape no quote.
+	static string Quote(string arg) { return "\"" + Regex.Replace(arg, @"(\\+)(?=""|\z)", "$1$1").Replace("\"", "\\\"") + "\""; }
 
 	static void StartApp(string app, string[] args) {
 		if (NoStart) return;

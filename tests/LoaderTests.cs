@@ -194,8 +194,8 @@ public class LoaderTests: IDisposable {
 	[Fact]
 	public void StarterStartsTheCurrentOrNewestCompleteApp() {
 		Installed("1.9.0", "1.9.0", "1.10.0");
-		Assert.Equal(0, Run(Starter, true, "open", "a b").code);
-		Assert.StartsWith("open a b\t", Started(Path.Combine(root, "app-1.9.0")));
+		Assert.Equal(0, Run(Starter, true, "open", "a b", @"C:\dir\", "c").code);
+		Assert.StartsWith(@"open a b C:\dir\ c" + "\t", Started(Path.Combine(root, "app-1.9.0")));
 
 		File.WriteAllText(Path.Combine(root, "current.txt"), "app-2.0.0");
 		Assert.Equal(0, Run(Starter, true, "again").code);
