@@ -97,7 +97,7 @@ static class Loader {
 			string programs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "ElleTor");
 			// Refuses to run a test against the real per-user install folder, so test runs never
 			// touch or remove a real installation; exit code 3.
-			if (String.Equals(Path.GetFullPath(Root).TrimEnd('\\'), programs, StringComparison.OrdinalIgnoreCase)) return 3;
+			if (String.Equals(Path.GetFullPath(Root).TrimEnd(Path.DirectorySeparatorChar), programs, StringComparison.OrdinalIgnoreCase)) return 3;
 		}
 		LoadTexts();
 		string self = Assembly.GetExecutingAssembly().Location;

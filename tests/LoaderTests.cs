@@ -188,6 +188,7 @@ public class LoaderTests: IDisposable {
 
 		Assert.Equal(2, Run(LoaderExe, true, "--dir", root, "--feed", "http://10.0.0.1:8080/").code);
 		Assert.Equal(3, Run(LoaderExe, true, "--feed", feed).code);
+		Assert.Equal(3, Run(LoaderExe, true, "--dir", Path.Combine(home, ".local", "share", "Programs", "ElleTor") + "/", "--feed", feed).code);
 		Assert.False(Directory.Exists(Path.Combine(home, ".local")));
 	}
 
