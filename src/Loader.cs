@@ -85,10 +85,10 @@ static class Loader {
 			else extra.Add(a);
 		}
 
-		string self0 = Assembly.GetExecutingAssembly().Location;
+		string self = Assembly.GetExecutingAssembly().Location;
 		// A starter inside an installation works on its own folder unless --dir is given; --remove
 		// keeps the folder it was given.
-		if (!dir && mode != "remove" && File.Exists(Path.Combine(Path.GetDirectoryName(self0), "current.txt"))) Root = Path.GetDirectoryName(self0);
+		if (!dir && mode != "remove" && File.Exists(Path.Combine(Path.GetDirectoryName(self), "current.txt"))) Root = Path.GetDirectoryName(self);
 		// Started from an installation folder: work on that installation
 
 		if (Test) {
@@ -100,7 +100,6 @@ static class Loader {
 			if (String.Equals(Path.GetFullPath(Root).TrimEnd(Path.DirectorySeparatorChar), programs, StringComparison.OrdinalIgnoreCase)) return 3;
 		}
 		LoadTexts();
-		string self = Assembly.GetExecutingAssembly().Location;
 		string starter = Path.Combine(Root, "ElleTor.exe");
 		// True only when this process is the starter in Root, and not a downloaded setup copy.
 		bool atRoot = String.Equals(Path.GetFullPath(self), Path.GetFullPath(starter), StringComparison.OrdinalIgnoreCase);
