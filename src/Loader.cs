@@ -55,9 +55,9 @@ static class Loader {
 
 	[STAThread]
 	static int Main(string[] args) {
-		// 15360 is passed as a SecurityProtocolType value; if the runtime refuses it with
-		// NotSupportedException, TLS 1.2 alone is used.
-		try { ServicePointManager.SecurityProtocol = (SecurityProtocolType)15360; } catch (NotSupportedException) { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; }
+		// TLS 1.2 and 1.3; if the runtime refuses them with NotSupportedException, TLS 1.2 alone
+		// is used.
+		try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; } catch (NotSupportedException) { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; }
 		var extra = new List<string>();
 		string mode = "", apply = null, version = null, sha = null;
 		bool dir = false;
