@@ -302,20 +302,20 @@ static class Loader {
 		// version is still the one that starts.
 		File.WriteAllText(Path.Combine(Root, "current.txt"), Path.GetFileName(app));
 		Version current = VersionOf(app);
-		var all = new List<string>();
+		var older = new List<string>();
 		if (Directory.Exists(Root))
 			foreach (string dir in Directory.GetDirectories(Root, "app-*")) {
 				Version v = VersionOf(dir);
 				// Only ".part" leftovers are removed; other app-* names that do not parse as a
 				// version are left alone.
 				if (v == null) { if (dir.EndsWith(".part")) TryDelete(dir); }
-				else if (v < current) all.Add(dir);
+				else if (v < current) older.Add(dir);
 			}
 		// Sorts newest first, so index 0 and 1 are kept. Example: current 1.5.0 with 1.4.0, 1.3.0
 		// and 1.2.0 present keeps 1.4.0 and 1.3.0 and deletes 1.2.0. Folders newer than the
 		// current one are never added, so they are kept.
-		all.Sort((a, b) => VersionOf(b).CompareTo(VersionOf(a)));
-		for (int i = 2; i < all.Count; i++) TryDelete(all[i]); // keep the two newest older versions
+		older.Sort((a, b) => VersionOf(b).CompareTo(VersionOf(a)));
+		for (int i = 2; i < older.Count; i++) TryDelete(older[i]); // keep the two newest older versions
 	}
 
 	static void TryDelete(string path) { try { if (Directory.Exists(path)) Directory.Delete(path, true); else if (File.Exists(path)) File.Delete(path); } catch {} }
@@ -440,10 +440,10 @@ static class Loader {
 		string app = current;
 		try {
 			if (version == null || !Regex.IsMatch(version, @"^\d+\.\d+\.\d+$") || sha == null || zip == null) throw new SetupError("arguments");
-			string ready = Path.GetFullPath(Path.Combine(Root, "packages")).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+			string packages = Path.GetFullPath(Path.Combine(Root, "packages")).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 			// The package must lie under Root\packages; a path elsewhere is refused before
 			// anything is closed or unpacked.
-			if (!Path.GetFullPath(zip).StartsWith(ready, StringComparison.OrdinalIgnoreCase)) throw new SetupError("place");
+			if (!Path.GetFullPath(zip).StartsWith(packages, StringComparison.OrdinalIgnoreCase)) throw new SetupError("place");
 			CloseRunning(20000); // give the application up to 20 s to exit
 			// The hash is checked after the application has exited, so the package cannot change
 			// between the check and the unpack. The expected value is lowercased to match Sha256,
@@ -495,8 +495,8 @@ static class Loader {
 		try {
 			// Either file is enough to treat Root as an installation; this keeps --remove from
 			// deleting an arbitrary folder.
-			bool hasCurrent = File.Exists(Path.Combine(Root, "ElleTor.exe")) || File.Exists(Path.Combine(Root, "current.txt"));
-			if (!hasCurrent) throw new SetupError("not-installed");
+			bool installed = File.Exists(Path.Combine(Root, "ElleTor.exe")) || File.Exists(Path.Combine(Root, "current.txt"));
+			if (!installed) throw new SetupError("not-installed");
 			CloseRunning(3000);
 			// Shortcuts
 			string shortcutRoot = TestFolder("ELLETOR_SHORTCUTS");
